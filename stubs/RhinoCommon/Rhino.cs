@@ -6,7 +6,7 @@ using Rhino.DocObjects;
 
 namespace Rhino;
 
-public enum UnitSystem { None, Millimeters, Centimeters, Meters, Inches, Feet }
+public enum UnitSystem { Millimeters }
 
 public static class RhinoMath
 {

@@ -20,7 +20,7 @@ public class DocumentJobTests
     [Fact]
     public void GetContextSummarisesSelectionViewportDocumentAndGrasshopper()
     {
-        Instances.ActiveCanvas.Document = null;
+        Instances.ActiveCanvas = new GH_Canvas();
         Send("""{"type":"set_selection","names":["Door"]}""");
         var context = Send("""{"type":"get_context"}""");
         Assert.Equal("Door", Names(context.GetProperty("selection")));
