@@ -32,6 +32,11 @@ public class BridgeTests
             var reply = JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
             Assert.Equal("get_commands_result", reply.GetProperty("type").GetString());
             Assert.Equal(["SelAll", "SelNone"], reply.GetProperty("commands").EnumerateArray().Select(c => c.GetString()));
+
+            var fromPage = new StringContent("""{"type":"run_command","command":"_SelAll"}""");
+            fromPage.Headers.Add("Origin", "http://example.com");
+            Assert.Equal(HttpStatusCode.Forbidden, (await http.PostAsync($"http://127.0.0.1:{port}/", fromPage)).StatusCode);
+            Assert.Empty(RhinoDoc.ActiveDoc.Objects.GetSelectedObjects(false, false));
         }
         finally
         {

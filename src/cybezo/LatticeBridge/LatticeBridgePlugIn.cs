@@ -8,7 +8,8 @@ namespace LatticeBridge;
 /// <summary>
 /// The plug-in Rhino loads at start-up. It serves the editor over loopback HTTP on
 /// <c>http://127.0.0.1:&lt;LATTICE_BRIDGE_PORT, default 8765&gt;/</c>: each POST body is one
-/// message, handled on Rhino's UI thread, and its reply is the response body.
+/// message, handled on Rhino's UI thread, and its reply is the response body. A request that a
+/// browser sends for a web page (it carries an Origin header) is refused with 403.
 /// </summary>
 public class LatticeBridgePlugIn : PlugIn
 {
@@ -55,6 +56,14 @@ public class LatticeBridgePlugIn : PlugIn
 
     private static async Task ReplyAsync(HttpListenerContext context)
     {
+        // Browsers name the page behind a request in Origin; the editor and curl send none, so no web page drives Rhino.
+        if (context.Request.Headers["Origin"] != null)
+        {
+            context.Response.StatusCode = 403;
+            context.Response.Close();
+            return;
+        }
+
         string body;
         using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
             body = await reader.ReadToEndAsync();
