@@ -59,7 +59,7 @@ public class LatticeBridgePlugIn : PlugIn
         // Browsers name the page behind a request in Origin; the editor and curl send none, so no web page drives Rhino.
         if (context.Request.Headers["Origin"] != null)
         {
-            context.Response.StatusCode = 403;
+            context.Response.StatusCode = (int)HttpStatusCode.Forbidden;
             context.Response.Close();
             return;
         }
