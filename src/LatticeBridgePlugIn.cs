@@ -69,7 +69,7 @@ public class LatticeBridgePlugIn : PlugIn
             body = await reader.ReadToEndAsync();
 
         var reply = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        RhinoApp.InvokeOnUiThread(new Action(() => reply.SetResult(MessageRouter.Handle(RhinoDoc.ActiveDoc, body))));
+        RhinoApp.InvokeOnUiThread(() => reply.SetResult(MessageRouter.Handle(RhinoDoc.ActiveDoc, body)));
         var bytes = Encoding.UTF8.GetBytes(await reply.Task);
 
         context.Response.ContentType = "application/json";
